@@ -249,7 +249,7 @@ internal static class Program
     /// </summary>
     private static void MakeShortcut(string lnk, string exe, string workdir)
     {
-        Type sh = Type.GetTypeFromProgID("WScript.Shell");
+        Type sh = Type.GetType("WScript.Shell") ?? Type.GetTypeFromProgID("WScript.Shell");
         // If the WScript.Shell ProgID is not registered, no shortcut is made and no error is
         // raised.
         if (sh == null) return;

@@ -199,7 +199,7 @@ namespace GimmickSetup
             Directory.CreateDirectory(dir);
 
             // Every file in the payload has to end up under this.
-            string root = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             // One 1 MiB buffer is reused for every entry.
             var buf = new byte[1 << 20];
             using (var src = new FileStream(Self, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16))
@@ -325,7 +325,7 @@ namespace GimmickSetup
         private static void MakeShortcut(string lnk, string exe, string dir)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(lnk));
-            object ws = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+            object ws = Activator.CreateInstance(Type.GetType("WScript.Shell") ?? Type.GetTypeFromProgID("WScript.Shell"));
             dynamic sh = ws;
             dynamic shortcut = sh.CreateShortcut(lnk);
             shortcut.TargetPath = exe;
@@ -393,7 +393,7 @@ namespace GimmickSetup
 
             // The running exe can't delete itself; if the folder is its own,
             // CleanUpSelf takes both afterwards.
-            if (Path.GetDirectoryName(Self).Equals(dir.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+            if (Path.GetDirectoryName(Self).Equals(dir.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
                 deleteSelf = true;
             else
                 Directory.Delete(dir);
@@ -407,7 +407,7 @@ namespace GimmickSetup
         {
             try
             {
-                object ws = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+                object ws = Activator.CreateInstance(Type.GetType("WScript.Shell") ?? Type.GetTypeFromProgID("WScript.Shell"));
                 dynamic sh = ws;
                 dynamic sc = sh.CreateShortcut(lnk);
                 string target = (string)(sc.TargetPath);

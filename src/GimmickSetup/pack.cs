@@ -13,7 +13,7 @@ namespace GimmickSetup {
     public static int Build(string dir, string outExe, string version) {
       if (!File.Exists(Path.Combine(dir, "Gimmick.exe"))) throw new SetupError("No Gimmick.exe in " + dir);
       var rel = Directory.GetFiles(dir, "*", SearchOption.AllDirectories)
-                .Select(f => f.Substring(dir.TrimEnd('\\').Length + 1))
+                .Select(f => f.Substring(dir.TrimEnd(Path.DirectorySeparatorChar).Length + 1))
                 .OrderBy(r => IsModel(r) ? 1 : 0).ThenBy(r => r, StringComparer.Ordinal).ToList();
       long total = rel.Sum(r => new FileInfo(Path.Combine(dir, r)).Length);
 
@@ -59,7 +59,7 @@ namespace GimmickSetup {
     }
 
     public static bool IsModel(string rel) {
-      return rel.StartsWith("resources\\models\\", StringComparison.OrdinalIgnoreCase);
+      return rel.StartsWith("resources" + Path.DirectorySeparatorChar + "models" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
     }
 
     /// Returns payload offset and length, -1 if this is the plain stub.
