@@ -21,8 +21,14 @@ namespace Tests
         public readonly string Tmp = Path.Combine(Path.GetTempPath(), "setup-tests-" + Guid.NewGuid().ToString("N"));
         public string Home => Path.Combine(Tmp, "home");
 
-        public Helpers() { Directory.CreateDirectory(Home); }
-        public void Dispose() { try { Directory.Delete(Tmp, true); } catch { } }
+        readonly List<Process> started = new List<Process>();
+
+        public Helpers() { Directory.CreateDirectory(Home); Directory.CreateDirectory(P("tmp")); }
+        public void Dispose()
+        {
+            foreach (var p in started) try { p.Kill(); } catch { }
+            try { Directory.Delete(Tmp, true); } catch { }
+        }
 
         static string FindRun()
         {
@@ -39,7 +45,10 @@ namespace Tests
             psi.Arguments = "mono " + Quote(exe);
             foreach (var a in args) psi.Arguments += " " + Quote(a);
             psi.EnvironmentVariables["HOME"] = Home;
-            return Process.Start(psi);
+            psi.EnvironmentVariables["TMPDIR"] = P("tmp");
+            var p = Process.Start(psi);
+            started.Add(p);
+            return p;
         }
 
         static string Quote(string a) { return "\"" + a + "\""; }
@@ -93,19 +102,32 @@ namespace Tests
             Assert.True(done(), "timed out");
         }
 
-        /// <summary>Waits for a window of that title, gives it the focus and sends it keys.</summary>
-        public static void Keys(string title, params string[] keys)
+        /// <summary>Waits for a top window of that title and gives it the focus.</summary>
+        public static string Window(string title)
         {
-            string id = "";
-            WaitFor(() => (id = Xdotool("search --name \"^" + title + "$\"").Trim()).Length > 0);
-            id = id.Split('\n')[0];
+            string id = null;
+            WaitFor(() => (id = Xdotool("search --onlyvisible --maxdepth 1 --name \"\"").Split('\n')
+                              .LastOrDefault(w => w.Length > 0 && Xdotool("getwindowname " + w) == title + "\n")) != null);
             Thread.Sleep(700);
             Xdotool("windowfocus --sync " + id);
+            return id;
+        }
+
+        /// <summary>Sends keys to that window; "type ..." types the text.</summary>
+        public static void Keys(string title, params string[] keys)
+        {
+            Window(title);
             foreach (var k in keys)
             {
                 Xdotool(k.StartsWith("type ") ? "type --delay 20 \"" + k.Substring(5) + "\"" : "key " + k);
                 Thread.Sleep(300);
             }
+        }
+
+        public static void Click(string title, int x, int y)
+        {
+            Xdotool("mousemove --window " + Window(title) + " " + x + " " + y + " click 1");
+            Thread.Sleep(500);
         }
 
         static string Xdotool(string args)
