@@ -135,7 +135,7 @@ namespace Tests
             string un = Path.Combine(d, "Uninstall Gimmick.exe");
 
             var r = Exec(un, "--silent", "--shortcuts", P("S"), "--settings", settings);
-            Assert.Contains("OK uninstalled " + d, r.Out);
+            Assert.Equal((0, "OK uninstalled " + d + "\n"), r);
             Assert.Equal(new[] { un }, Directory.GetFiles(d));
             Assert.False(File.Exists(P("S", "Desktop", "Gimmick.lnk")));
             Assert.True(File.Exists(P("S", "Desktop", "Other.lnk")));
