@@ -71,6 +71,26 @@ namespace Tests
         }
 
         [Fact]
+        public void InstallRefusesANameOutsideTheFolder()
+        {
+            string exe = P("evil-setup.exe");
+            File.Copy(Stub, exe);
+            using (var fs = new FileStream(exe, FileMode.Append))
+            {
+                long start = fs.Seek(0, SeekOrigin.End);
+                var w = new BinaryWriter(fs, Encoding.UTF8);
+                w.Write(Encoding.ASCII.GetBytes("GMKPACK1")); w.Write("1.0"); w.Write(1); w.Write(4L);
+                w.Write(".." + Path.DirectorySeparatorChar + "evil.txt"); w.Write((byte)0); w.Write(4L); w.Write(4L); w.Write(Encoding.ASCII.GetBytes("evil"));
+                long length = fs.Position - start;
+                w.Write(start); w.Write(length); w.Write(Encoding.ASCII.GetBytes("GMKTRAIL"));
+            }
+            var r = Exec(exe, "--silent", "--target", P("D"));
+            Assert.Equal(1, r.Code);
+            Assert.Contains("Bad path in setup file", r.Out);
+            Assert.False(File.Exists(P("evil.txt")));
+        }
+
+        [Fact]
         public void ScreenshotWritesEveryPage()
         {
             string exe = Packed(out _);

@@ -45,7 +45,7 @@ namespace Tests
             WaitFor(() => File.Exists(P("D", "ran.txt")));
 
             File.Delete(Desktop);
-            r = Exec(exe, "/silent", "/dir=" + d, "/nodesktop");
+            r = Exec(exe, "/q", "-d=" + d, "/nodesktop");
             Assert.Equal(0, r.Code);
             Assert.False(File.Exists(Desktop));
             Assert.False(File.Exists(P("D", "ran.txt")));
