@@ -224,7 +224,7 @@ namespace GimmickSetup
                     // Never write outside the folder. A name that starts with "..\"
                     // is refused.
                     string out1 = Path.GetFullPath(Path.Combine(root, rel));
-                    // root always ends in a backslash, so a sibling such as "...\Gimmick2\x" does
+                    // root always ends in a separator, so a sibling such as "...\Gimmick2\x" does
                     // not pass as being under "...\Gimmick\".
                     if (!out1.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                         throw new SetupError("Bad path in setup file: " + rel);
