@@ -113,13 +113,13 @@ namespace Tests
             return id;
         }
 
-        /// <summary>Sends keys to that window; "type ..." types the text.</summary>
+        /// <summary>Sends keys to that window.</summary>
         public static void Keys(string title, params string[] keys)
         {
             Window(title);
             foreach (var k in keys)
             {
-                Xdotool(k.StartsWith("type ") ? "type --delay 20 \"" + k.Substring(5) + "\"" : "key " + k);
+                Xdotool("key " + k);
                 Thread.Sleep(300);
             }
         }
