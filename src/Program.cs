@@ -139,8 +139,10 @@ internal static class Program
             KillRunning(target);
             if (Directory.Exists(target))
             {
-                // The old folder is removed completely, so no files from a previous install
-                // survive next to the new ones.
+                // A previous install (it holds the marker) is removed completely, so none of its files
+                // survive next to the new ones. A folder holding other files is never deleted.
+                if (!File.Exists(Path.Combine(target, MARKER)) && Directory.GetFileSystemEntries(target).Length > 0)
+                    throw new Exception("安装位置里已有别的文件，请选一个空文件夹：" + target);
                 try { Directory.Delete(target, true); } catch (Exception ex) { throw new Exception("旧版本目录删不掉（可能还开着程序）：" + ex.Message); }
             }
             Directory.CreateDirectory(Path.GetDirectoryName(target));
@@ -314,9 +316,11 @@ internal static class Program
 
     private static int Uninstall(Dictionary<string, string> opt)
     {
-        // Without /dir the folder holding this exe is removed, which for the installed uninstaller
-        // is the install folder.
-        string target = opt.ContainsKey("dir") ? opt["dir"] : AppDir();
+        // Without /dir the folder holding this exe is removed when the marker shows it is the install
+        // folder (the installed uninstaller); elsewhere it is the folder the install registered.
+        string target = opt.ContainsKey("dir") ? opt["dir"]
+                        : File.Exists(Path.Combine(AppDir(), MARKER)) ? AppDir()
+                        : Registry.GetValue(@"HKEY_CURRENT_USER\" + REG_KEY, "InstallLocation", null) as string ?? DefaultDir;
         bool silent = opt.ContainsKey("silent");
         if (!silent)
         {
@@ -390,6 +394,12 @@ internal static class Program
             });
         }
         catch { }
+        // A folder still there after all tries is a failed uninstall, not a success.
+        if (Directory.Exists(target))
+        {
+            if (!silent) MessageBox.Show("安装目录没能删掉（可能还开着程序）：" + target, APP_NAME);
+            return 1;
+        }
         if (!silent) MessageBox.Show("已卸载。采集数据还在 %APPDATA%\\dy-collector\\data。", APP_NAME);
         return 0;
     }
@@ -550,6 +560,10 @@ internal static class Program
             cancel.SetBounds(250, 240, 90, 36);
             cancel.Click += delegate { Close(); };
             Controls.Add(cancel);
+
+            // While the install runs (the button is off and nothing is installed yet) the dialog
+            // stays open, so the install thread is never cut off half way.
+            FormClosing += delegate(object s, FormClosingEventArgs e) { if (!_go.Enabled && !Installed) e.Cancel = true; };
         }
 
         private void StartInstall()
@@ -599,8 +613,8 @@ internal static class Program
                     });
                 }
             });
-            // A background thread doesn't keep the process alive if the dialog is closed
-            // mid-install.
+            // The dialog can't be closed mid-install (see FormClosing); a background thread still
+            // never keeps the process alive on its own.
             th.IsBackground = true;
             th.Start();
         }

@@ -124,9 +124,12 @@ namespace Tests
             }
         }
 
-        public static void Click(string title, int x, int y)
+        /// <summary>Clicks each x, y pair in that window, one right after the other.</summary>
+        public static void Click(string title, params int[] xy)
         {
-            Xdotool("mousemove --window " + Window(title) + " " + x + " " + y + " click 1");
+            string id = Window(title), args = "";
+            for (int i = 0; i + 1 < xy.Length; i += 2) args += " mousemove --window " + id + " " + xy[i] + " " + xy[i + 1] + " click 1";
+            Xdotool(args);
             Thread.Sleep(500);
         }
 

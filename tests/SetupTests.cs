@@ -50,6 +50,13 @@ namespace Tests
             Assert.False(File.Exists(Desktop));
             Assert.False(File.Exists(P("D", "ran.txt")));
             Assert.True(File.Exists(P("D", Name + ".exe")));
+
+            Directory.CreateDirectory(P("Docs"));
+            File.WriteAllText(P("Docs", "mine.txt"), "mine");
+            r = Exec(exe, "/silent", "/dir=" + P("Docs"));
+            Assert.Equal(1, r.Code);
+            Assert.Contains("ERR 安装位置里已有别的文件", r.Out);
+            Assert.Equal(new[] { P("Docs", "mine.txt") }, Directory.GetFileSystemEntries(P("Docs")));
         }
 
         [Fact]
@@ -91,6 +98,15 @@ namespace Tests
                 Click(title, 295, 258);
                 Assert.Equal(2, Finish(p).Code);
             }
+
+            // Closing while the install runs leaves the dialog open until the install is done.
+            using (var p = Start(exe))
+            {
+                Click(title, 440, 258, 295, 258);
+                Keys(Name, "Return");
+                Assert.Equal(0, Finish(p).Code);
+            }
+            Assert.True(File.Exists(Path.Combine(Home, ".local", "share", "Programs", Name, "install.json")));
         }
 
         [Fact]
@@ -113,6 +129,12 @@ namespace Tests
             Assert.True(File.Exists(P("D", "install.json")));
             Assert.Equal(0, Exec(Built, "/uninstall", "/dir=" + d, "/silent").Code);
             WaitFor(() => !Directory.Exists(d));
+
+            // Started outside the install folder without /dir, it removes the registered folder.
+            Assert.Equal(0, Exec(exe, "/silent", "/dir=" + d).Code);
+            Assert.Equal(0, Exec(exe, "/uninstall", "/silent").Code);
+            WaitFor(() => !Directory.Exists(d));
+            Assert.True(File.Exists(exe));
         }
 
         [Fact]

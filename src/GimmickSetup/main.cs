@@ -10,8 +10,9 @@ namespace GimmickSetup {
   static class Program {
     [STAThread]
     static int Main(string[] args) {
-      var o = new Options(args);
+      Options o = null;
       try {
+        o = new Options(args);
         // Pack mode returns before any Job is created, so it never reads a payload.
         if (o.PackDir != null) return Pack.Build(o.PackDir, o.PackOut, o.Version);
         var job = new Job(o);
@@ -25,9 +26,9 @@ namespace GimmickSetup {
         return 0;
       } catch (Exception ex) {
         Console.Error.WriteLine("ERROR " + ex.Message);
-        // A message box appears only in interactive setup. Silent, pack and screenshot runs report
-        // only to stderr.
-        if (!o.Silent && o.PackDir == null && o.Screenshot == null)
+        // A message box appears only in interactive setup. Silent, pack and screenshot runs, and bad
+        // options, report only to stderr.
+        if (o != null && !o.Silent && o.PackDir == null && o.Screenshot == null)
           MessageBox.Show(ex.Message, "Gimmick Setup", MessageBoxButtons.OK, MessageBoxIcon.Error);
         return 1;
       }
