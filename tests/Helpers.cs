@@ -106,6 +106,9 @@ namespace Tests
         public static string Window(string title)
         {
             string id = null;
+            // Under Xvfb an app's connection can be dropped as it opens while other clients come and
+            // go, so the wait for any WinForms window (the hidden one made on connecting) keeps one.
+            Process.Start(new ProcessStartInfo("timeout", "30 xdotool search --sync --maxdepth 1 --class .") { UseShellExecute = false, RedirectStandardOutput = true }).WaitForExit();
             WaitFor(() => (id = Xdotool("search --onlyvisible --maxdepth 1 --name \"\"").Split('\n')
                               .LastOrDefault(w => w.Length > 0 && Xdotool("getwindowname " + w) == title + "\n")) != null);
             Thread.Sleep(700);
