@@ -75,7 +75,7 @@ namespace GimmickSetup {
                 float r = 0.55f + (float)u * 1.7f;
                 float x, y;
                 do { x = 14 + (float)rand.NextDouble() * (W - 28); y = 14 + (float)rand.NextDouble() * (H - 28); }
-                while (Busy(x, y) || (r > 1.0f && x > 130 && x < W - 130 && y > 150 && y < 410));
+                while (Reserved(x, y) || (r > 1.0f && x > 130 && x < W - 130 && y > 150 && y < 410));
                 stars[i] = new Star { X = x, Y = y, R = r, Base = 0.45f + (float)rand.NextDouble() * 0.55f,
                     Speed = 0.7f + (float)rand.NextDouble() * 2.2f, Phase = (float)(rand.NextDouble() * Math.PI * 2),
                     C = tints[rand.Next(tints.Length)] };
@@ -108,7 +108,7 @@ namespace GimmickSetup {
         /// This takes card coordinates. It covers the heading text at the top left and the
         /// min/close buttons at the top right, which stay free of stars and grain.
         /// </summary>
-        static bool Busy(float x, float y) { return (y < 40 && x < 270) || (y < 52 && x > W - 96); }
+        static bool Reserved(float x, float y) { return (y < 40 && x < 270) || (y < 52 && x > W - 96); }
 
         // ---------- artwork: glass card (nebula background, speckle grain, custom shadow) ----------
         Bitmap BuildLayer(int pw, int ph) {
@@ -141,7 +141,7 @@ namespace GimmickSetup {
                             // thins out elsewhere, with a 25% floor.
                             float bias = (float)Math.Exp(-Math.Pow((py - (0.92f - 0.75f * px)) / 0.22f, 2));
                             if (rnd.NextDouble() > 0.25 + 0.75 * bias) continue;
-                            if (Busy(px * W, py * H)) continue;
+                            if (Reserved(px * W, py * H)) continue;
                             float b = (0.35f + (float)rnd.NextDouble() * 0.5f) * s;
                             using (var sb = new SolidBrush(Color.FromArgb(25 + rnd.Next(90), 235, 230, 255)))
                                 gg.FillEllipse(sb, px * nw - b, py * nh - b, 2 * b, 2 * b);
@@ -240,7 +240,7 @@ namespace GimmickSetup {
                     pb.SurroundColors = new[] { Color.FromArgb(0, 120, 60, 255) };
                     // The blend holds most of the centre color until halfway out, then falls off,
                     // giving a soft-edged aurora rather than a flat disc.
-                    var blend2 = new Blend(); blend2.Factors = new[] { 0f, 0.35f, 1f }; blend2.Positions = new[] { 0f, 0.5f, 1f }; pb.Blend = blend2;
+                    var blend = new Blend(); blend.Factors = new[] { 0f, 0.35f, 1f }; blend.Positions = new[] { 0f, 0.5f, 1f }; pb.Blend = blend;
                     g.FillEllipse(pb, 0, 0, n, n);
                 }
             }
@@ -266,14 +266,14 @@ namespace GimmickSetup {
             // transparent background so the alpha channel survives. The old selection is put back
             // before the bitmap is deleted, because a GDI object still selected into a DC is not
             // freed.
-            IntPtr dc = GetDC(IntPtr.Zero), mem = CreateCompatibleDC(dc), old = frame.GetHbitmap(Color.FromArgb(0)), prev = SelectObject(mem, old);
+            IntPtr dc = GetDC(IntPtr.Zero), mem = CreateCompatibleDC(dc), hbmp = frame.GetHbitmap(Color.FromArgb(0)), prev = SelectObject(mem, hbmp);
             Size sz = new Size(frame.Width, frame.Height); Point src = Point.Empty, pos = new Point(Left, Top);
             BLEND b = new BLEND { Op = 0, Flags = 0, Alpha = 255, Format = 1 };
             // Flag 2 is ULW_ALPHA and Format 1 is AC_SRC_ALPHA, so per-pixel alpha decides what
             // shows. This is how the rounded card and its baked shadow come out see-through over
             // the desktop.
             UpdateLayeredWindow(Handle, dc, ref pos, ref sz, mem, ref src, 0, ref b, 2);
-            SelectObject(mem, prev); DeleteObject(old); DeleteDC(mem); ReleaseDC(IntPtr.Zero, dc);
+            SelectObject(mem, prev); DeleteObject(hbmp); DeleteDC(mem); ReleaseDC(IntPtr.Zero, dc);
         }
 
         // ---------- rendering ----------
@@ -299,11 +299,11 @@ namespace GimmickSetup {
             DrawStars(g);
             DrawShootingStar(g);
             bool unin = page.StartsWith("u") || page == "nothing" || job.Uninstaller;
-            Text2(g, unin ? "G I M M I C K   U N I N S T A L L" : "G I M M I C K   S E T U P", fHead, Ui.A(170, Soft), new RectangleF(22, 16, 300, 20), Near());
+            DrawText(g, unin ? "G I M M I C K   U N I N S T A L L" : "G I M M I C K   S E T U P", fHead, Ui.A(170, Soft), new RectangleF(22, 16, 300, 20), Near());
             WindowButton(g, new RectangleF(W - 46, 12, 30, 30), "close");
             WindowButton(g, new RectangleF(W - 80, 12, 30, 30), "min");
             if (job.Version.Length > 0)
-                Text2(g, "v" + job.Version, fTiny, Ui.A(120, Soft), new RectangleF(22, H - 30, 120, 18), Near());
+                DrawText(g, "v" + job.Version, fTiny, Ui.A(120, Soft), new RectangleF(22, H - 30, 120, 18), Near());
 
             // mascot hero and the aurora glow behind him bob gently together
             float bob = (float)Math.Sin(t * 1.6f) * 3f;
@@ -355,7 +355,7 @@ namespace GimmickSetup {
                     break;
                 case "error":
                     Title(g, "That didn't work", null);
-                    Text2(g, job.Error ?? "", fSmall, Soft, new RectangleF(110, 226, W - 220, 46), Center(), true);
+                    DrawText(g, job.Error ?? "", fSmall, Soft, new RectangleF(110, 226, W - 220, 46), Center(), true);
                     if (job.Uninstaller) Pill(g, new RectangleF(255, 284, 210, 52), "Close", "close", false);
                     else { Pill(g, new RectangleF(255, 284, 210, 52), "Back", "back", false); Link(g, "Close", "close", 360, 366); }
                     break;
@@ -431,10 +431,10 @@ namespace GimmickSetup {
             using (var bg = new LinearGradientBrush(rect, Color.White, Color.FromArgb(226, 214, 255), 90))
                 g.DrawString(title, f, bg, rect, Center());
             if (!ReferenceEquals(f, fTitle)) f.Dispose();
-            if (tag != null) Text2(g, tag, fTag, Soft, new RectangleF(40, 226, W - 80, 26), Center(), true);
+            if (tag != null) DrawText(g, tag, fTag, Soft, new RectangleF(40, 226, W - 80, 26), Center(), true);
         }
 
-        void Text2(Graphics g, string text, Font f, Color c, RectangleF r, StringFormat sf, bool shadow = false) {
+        void DrawText(Graphics g, string text, Font f, Color c, RectangleF r, StringFormat sf, bool shadow = false) {
             if (shadow) using (var sb = new SolidBrush(Color.FromArgb(150, 6, 3, 20)))
                     g.DrawString(text, f, sb, new RectangleF(r.X, r.Y + 1.2f, r.Width, r.Height), sf);
             using (var b = new SolidBrush(c)) g.DrawString(text, f, b, r, sf);
@@ -468,7 +468,7 @@ namespace GimmickSetup {
                 using (var rim = new LinearGradientBrush(new RectangleF(band.X, band.Y - 1, band.Width, band.Height + 2), Color.FromArgb(60, 255, 255, 255), Color.FromArgb(0, 255, 255, 255), 90f))
                     g.FillPath(rim, p2);
                 using (var pen = new Pen(Color.FromArgb(70, 255, 255, 255), 1f)) g.DrawPath(pen, path);
-                Text2(g, text, fBtn, Color.White, new RectangleF(rr.X, rr.Y - 1, rr.Width, rr.Height), Center(), true);
+                DrawText(g, text, fBtn, Color.White, new RectangleF(rr.X, rr.Y - 1, rr.Width, rr.Height), Center(), true);
             }
         }
 
@@ -478,7 +478,7 @@ namespace GimmickSetup {
             var sz = g.MeasureString(text, fSmall);
             var r = new RectangleF(cx - sz.Width / 2 - 8, cy - 13, sz.Width + 16, 26);
             hots.Add(new KeyValuePair<RectangleF, string>(r, id));
-            Text2(g, text, fSmall, hover == id ? Color.White : Lilac, r, Center(), true);
+            DrawText(g, text, fSmall, hover == id ? Color.White : Lilac, r, Center(), true);
             if (hover == id) using (var pen = new Pen(Ui.A(160, Color.White), 1f)) g.DrawLine(pen, cx - sz.Width / 2 + 4, cy + 9, cx + sz.Width / 2 - 4, cy + 9);
         }
 
@@ -498,12 +498,12 @@ namespace GimmickSetup {
             float total = w1 + tw + 12 + ch;
             float x = W / 2f - total / 2;
             // segmented so the path can be trimmed with a path ellipsis and the link gets its own hit rect
-            Text2(g, pre, fSmall, Ui.A(190, Soft), new RectangleF(x, y - 10, w1 + 4, 20), Near(), true);
-            Text2(g, job.Dir, fSmall, Soft, new RectangleF(x + w1, y - 10, tw + 4, 20), PathFmt(), true);
+            DrawText(g, pre, fSmall, Ui.A(190, Soft), new RectangleF(x, y - 10, w1 + 4, 20), Near(), true);
+            DrawText(g, job.Dir, fSmall, Soft, new RectangleF(x + w1, y - 10, tw + 4, 20), PathFmt(), true);
             var linkR = new RectangleF(x + w1 + tw + 12 - 4, y - 12, ch + 8, 24);
             hots.Add(new KeyValuePair<RectangleF, string>(linkR, "change"));
             bool hot = hover == "change";
-            Text2(g, "change", fSmall, hot ? Color.White : Lilac, new RectangleF(linkR.X + 4, y - 10, ch + 4, 20), Near(), true);
+            DrawText(g, "change", fSmall, hot ? Color.White : Lilac, new RectangleF(linkR.X + 4, y - 10, ch + 4, 20), Near(), true);
             using (var pen = new Pen(Ui.A(hot ? 220 : 120, Lilac), 1f)) g.DrawLine(pen, linkR.X + 4, y + 9, linkR.X + 4 + ch, y + 9);
         }
 
@@ -524,7 +524,7 @@ namespace GimmickSetup {
             }
             if (on) using (var pen = new Pen(Color.White, 2.2f) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round })
                     g.DrawLines(pen, new[] { new PointF(box.X + 4.5f, box.Y + 9.5f), new PointF(box.X + 7.8f, box.Y + 12.8f), new PointF(box.X + 13.8f, box.Y + 5.5f) });
-            Text2(g, text, fSmall, hot ? Color.White : Soft, new RectangleF(x0 + 28, cy - 10, tw + 8, 20), Near(), true);
+            DrawText(g, text, fSmall, hot ? Color.White : Soft, new RectangleF(x0 + 28, cy - 10, tw + 8, 20), Near(), true);
         }
 
         void Progress(Graphics g, RectangleF r) {
@@ -535,15 +535,15 @@ namespace GimmickSetup {
             // actual measured progress only (never a fake fill)
             float pct = Math.Max(0f, Math.Min(1f, (float)done / total));
 
-            Text2(g, job.Step, fSmall, Soft, new RectangleF(r.X, r.Y - 28, r.Width - 60, 20), Near(), true);
+            DrawText(g, job.Step, fSmall, Soft, new RectangleF(r.X, r.Y - 28, r.Width - 60, 20), Near(), true);
             var fmt = new StringFormat { Alignment = StringAlignment.Far, LineAlignment = StringAlignment.Center };
-            Text2(g, ((int)(pct * 100)) + "%", fBtn, Color.White, new RectangleF(r.Right - 80, r.Y - 29, 80, 22), fmt, true);
+            DrawText(g, ((int)(pct * 100)) + "%", fBtn, Color.White, new RectangleF(r.Right - 80, r.Y - 29, 80, 22), fmt, true);
 
             if (page == "busy") {
                 // Shifting right by 20 turns bytes into whole MiB, rounded down.
                 long mb = done >> 20;
                 string sub = mb.ToString("N0") + " MB of " + (total >> 20).ToString("N0") + " MB";
-                Text2(g, sub, fTiny, Ui.A(170, Soft), new RectangleF(r.X, r.Bottom + 10, r.Width, 18), Center(), true);
+                DrawText(g, sub, fTiny, Ui.A(170, Soft), new RectangleF(r.X, r.Bottom + 10, r.Width, 18), Center(), true);
             }
 
             using (var p = Ui.Round(r, r.Height / 2)) using (var track = new SolidBrush(Color.FromArgb(34, 255, 255, 255))) g.FillPath(track, p);
@@ -560,11 +560,11 @@ namespace GimmickSetup {
                 using (var b = new LinearGradientBrush(new RectangleF(r.X - 1, r.Y, r.Width + 2, r.Height), Violet, Pink, 0f)) g.FillPath(b, p);
                 // shine sweep across the filled part, driven by time rather than percent
                 float bw = 90f, bx = fill.X - bw + (t * 260f) % (fill.Width + bw * 2f);
-                var gs2 = g.Save();
+                var gs = g.Save();
                 g.SetClip(p);
                 using (var sw = new LinearGradientBrush(new RectangleF(bx, r.Y, bw, r.Height), Color.FromArgb(0, 255, 255, 255), Color.FromArgb(0, 255, 255, 255), 0f))
                 { sw.InterpolationColors = new ColorBlend { Colors = new[] { Color.FromArgb(0, 255, 255, 255), Color.FromArgb(150, 255, 255, 255), Color.FromArgb(0, 255, 255, 255) }, Positions = new[] { 0f, 0.5f, 1f } }; g.FillRectangle(sw, bx, r.Y, bw, r.Height); }
-                g.Restore(gs2);
+                g.Restore(gs);
             }
         }
 
