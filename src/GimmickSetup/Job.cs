@@ -163,7 +163,7 @@ namespace GimmickSetup
             if (GimmickRunning())
                 throw new SetupError("Gimmick is running from " + Dir + ". Close it first.");
             if (Uninstaller) Uninstall(O.RemoveSettings); else Install();
-            System.Console.WriteLine("OK " + (Uninstaller ? "uninstalled " : "installed ") + Dir);
+            Console.WriteLine("OK " + (Uninstaller ? "uninstalled " : "installed ") + Dir);
             // Only acts when Uninstall set deleteSelf.
             CleanUpSelf();
             return 0;
@@ -223,20 +223,20 @@ namespace GimmickSetup
 
                     // Never write outside the folder. A name that starts with "..\"
                     // is refused.
-                    string out1 = Path.GetFullPath(Path.Combine(root, rel));
+                    string dest = Path.GetFullPath(Path.Combine(root, rel));
                     // root always ends in a separator, so a sibling such as "...\Gimmick2\x" does
                     // not pass as being under "...\Gimmick\".
-                    if (!out1.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                    if (!dest.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                         throw new SetupError("Bad path in setup file: " + rel);
 
                     // His brain, not the app, if that's what this one is.
                     Step = Pack.IsModel(rel) ? "Unpacking his brain (AI models)…"
                                              : "Unpacking Gimmick…";
-                    Directory.CreateDirectory(Path.GetDirectoryName(out1));
+                    Directory.CreateDirectory(Path.GetDirectoryName(dest));
                     // Counts uncompressed bytes actually written. It is checked against usize
                     // below, so a short or overlong deflate stream is reported as damage.
                     long read = 0;
-                    using (FileStream o = new FileStream(out1, FileMode.Create, FileAccess.Write,
+                    using (FileStream o = new FileStream(dest, FileMode.Create, FileAccess.Write,
                                                           FileShare.None, 1 << 16))
                     using (Stream input = comp != 1
                                ? (Stream)new Slice(src, csize)
@@ -325,8 +325,7 @@ namespace GimmickSetup
         private static void MakeShortcut(string lnk, string exe, string dir)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(lnk));
-            object ws = Activator.CreateInstance(Type.GetType("WScript.Shell") ?? Type.GetTypeFromProgID("WScript.Shell"));
-            dynamic sh = ws;
+            dynamic sh = Activator.CreateInstance(Type.GetType("WScript.Shell") ?? Type.GetTypeFromProgID("WScript.Shell"));
             dynamic shortcut = sh.CreateShortcut(lnk);
             shortcut.TargetPath = exe;
             shortcut.WorkingDirectory = dir;
@@ -407,10 +406,9 @@ namespace GimmickSetup
         {
             try
             {
-                object ws = Activator.CreateInstance(Type.GetType("WScript.Shell") ?? Type.GetTypeFromProgID("WScript.Shell"));
-                dynamic sh = ws;
+                dynamic sh = Activator.CreateInstance(Type.GetType("WScript.Shell") ?? Type.GetTypeFromProgID("WScript.Shell"));
                 dynamic sc = sh.CreateShortcut(lnk);
-                string target = (string)(sc.TargetPath);
+                string target = sc.TargetPath;
                 return string.Equals(target, exe, StringComparison.OrdinalIgnoreCase);
             }
             catch { return false; }
@@ -424,12 +422,11 @@ namespace GimmickSetup
         {
             // The install path and uninstalls of other folders leave nothing behind to clean up.
             if (!deleteSelf) return;
-            string self = Self;
             string folder = Path.GetDirectoryName(Self);
             // ping -n 3 waits about two seconds, so this process has exited and released its exe
             // before del runs. rd only removes the folder if it is empty by then.
             var psi = new ProcessStartInfo("cmd.exe",
-                          "/c ping -n 3 127.0.0.1 >nul & del /f /q \"" + self
+                          "/c ping -n 3 127.0.0.1 >nul & del /f /q \"" + Self
                         + "\" & rd \"" + folder + "\"")
             {
                 CreateNoWindow = true,
