@@ -94,7 +94,7 @@ namespace GimmickSetup {
       if (left <= 0) return 0;
       // Each read is capped at the bytes left, so the decompressor never reads into the next
       // entry.
-      int n = s.Read(b, o, (int)Math.Min((long)c, left)); left -= n; return n;
+      int n = s.Read(b, o, (int)Math.Min(c, left)); left -= n; return n;
     }
     public override bool CanRead { get { return true; } }
     public override bool CanSeek { get { return false; } }
