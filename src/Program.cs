@@ -152,11 +152,11 @@ internal static class Program
             string exe = Path.Combine(target, APP_EXE);
             string programs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), APP_NAME);
             Directory.CreateDirectory(programs);
-            MakeShortcut(Path.Combine(programs, "抖音采集器.lnk"), exe, target);
+            MakeShortcut(Path.Combine(programs, APP_NAME + ".lnk"), exe, target);
             if (desktop)
             {
                 string desk = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-                MakeShortcut(Path.Combine(desk, "抖音采集器.lnk"), exe, target);
+                MakeShortcut(Path.Combine(desk, APP_NAME + ".lnk"), exe, target);
             }
 
             Report(progress, 92, "登记卸载信息…");
@@ -284,7 +284,7 @@ internal static class Program
         using (var key = Registry.CurrentUser.CreateSubKey(REG_KEY))
         {
             if (key == null) return;
-            key.SetValue("DisplayName", "抖音采集器 v" + Version());
+            key.SetValue("DisplayName", APP_NAME + " v" + Version());
             key.SetValue("DisplayIcon", Path.Combine(target, APP_EXE));
             key.SetValue("DisplayVersion", Version());
             key.SetValue("Publisher", "lorlaren");
@@ -334,9 +334,9 @@ internal static class Program
         try { Registry.CurrentUser.DeleteSubKeyTree(REG_KEY, false); } catch { }
 
         string programs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), APP_NAME);
-        TryDeleteFile(Path.Combine(programs, "抖音采集器.lnk"));
+        TryDeleteFile(Path.Combine(programs, APP_NAME + ".lnk"));
         TryDeleteDir(programs);
-        string desk = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "抖音采集器.lnk");
+        string desk = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), APP_NAME + ".lnk");
         TryDeleteFile(desk);
 
         // 本 exe 正被当前进程占用；复制一份到 temp，由那份去删安装目录
