@@ -511,11 +511,11 @@ namespace GimmickSetup {
             var sf = StringFormat.GenericTypographic;
             float tw = g.MeasureString(text, fSmall, 1000, sf).Width;
             // The whole checkbox line is centred: an 18-unit box, a gap, then the label.
-            float extra = 28 + tw, x0 = W / 2f - extra / 2;
+            float width = 28 + tw, x0 = W / 2f - width / 2;
             var box = new RectangleF(x0, cy - 9, 18, 18);
-            var rZone = new RectangleF(x0 - 6, cy - 14, extra + 12, 28);
+            var zone = new RectangleF(x0 - 6, cy - 14, width + 12, 28);
             string id = "check";
-            hots.Add(new KeyValuePair<RectangleF, string>(rZone, id));
+            hots.Add(new KeyValuePair<RectangleF, string>(zone, id));
             bool hot = hover == id;
             using (var p = Ui.Round(box, 5f)) {
                 if (on) using (var b = new LinearGradientBrush(box, Violet, Pink, 45f)) g.FillPath(b, p);
