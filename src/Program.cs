@@ -38,7 +38,7 @@ internal static class Program
                           || (inside && !opt.ContainsKey("install"));
         try
         {
-            return isUninstall ? Uninstall(opt) : Install(opt);
+            return isUninstall ? Uninstall(opt, inside) : Install(opt);
         }
         catch (Exception ex)
         {
@@ -314,12 +314,12 @@ internal static class Program
 
     // ─── uninstall ──────────────────────────────────────────
 
-    private static int Uninstall(Dictionary<string, string> opt)
+    private static int Uninstall(Dictionary<string, string> opt, bool inside)
     {
         // Without /dir the folder holding this exe is removed when the marker shows it is the install
         // folder (the installed uninstaller); elsewhere it is the folder the install registered.
         string target = opt.ContainsKey("dir") ? opt["dir"]
-                        : File.Exists(Path.Combine(AppDir(), MARKER)) ? AppDir()
+                        : inside ? AppDir()
                         : Registry.GetValue(@"HKEY_CURRENT_USER\" + REG_KEY, "InstallLocation", null) as string ?? DefaultDir;
         bool silent = opt.ContainsKey("silent");
         if (!silent)
